@@ -11,7 +11,7 @@ namespace TumblRipper.Common
     /// A download task: a site ripped by one plugin into its own folder. The site's own files are
     /// in LocalDir/.tumblripper.
     /// </summary>
-    public class Website : INotifyPropertyChanged
+    public class Website : NotifyingObject
     {
         private bool _enabled;
         private string _title;
@@ -35,8 +35,6 @@ namespace TumblRipper.Common
         [XmlIgnore] public string FailedFilePath { get; private set; }
         [XmlIgnore] public string PendingFilePath { get; private set; }
         [XmlIgnore] public RipperStatusObject Status { get; } = new RipperStatusObject();
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
         /// Sets the folder, without a trailing separator, and the paths of the site's files.
@@ -62,19 +60,12 @@ namespace TumblRipper.Common
             Status.PendingPosts = Ripper.LoadList<FileToDownload>(PendingFilePath).Count;
             Status.DisplayStatus = $"{Status.TotalPosts} posts, {Status.PendingPosts} pending, {Status.FailedPosts} failed";
         }
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
-        {
-            if (EqualityComparer<T>.Default.Equals(field, value)) return;
-            field = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-        }
     }
 
     /// <summary>
     /// The status of a rip, shown in the main grid and in the status window.
     /// </summary>
-    public class RipperStatusObject : INotifyPropertyChanged
+    public class RipperStatusObject : NotifyingObject
     {
         private string _title;
         private string _displayStatus;
@@ -89,13 +80,24 @@ namespace TumblRipper.Common
         public int TotalPosts { get => _totalPosts; set => Set(ref _totalPosts, value); }
         public int PendingPosts { get => _pendingPosts; set => Set(ref _pendingPosts, value); }
         public int FailedPosts { get => _failedPosts; set => Set(ref _failedPosts, value); }
+    }
 
+    /// <summary>
+    /// Tells the views which property changed.
+    /// </summary>
+    public abstract class NotifyingObject : INotifyPropertyChanged
+    {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        private void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
+        protected void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
         {
             if (EqualityComparer<T>.Default.Equals(field, value)) return;
             field = value;
+            OnPropertyChanged(name);
+        }
+
+        protected void OnPropertyChanged([CallerMemberName] string name = null)
+        {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
     }

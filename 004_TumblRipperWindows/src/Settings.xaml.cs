@@ -32,6 +32,7 @@ namespace TumblRipper.Windows
             _view.ProxyURL = settings.ProxyUrl;
             _view.ProxyUsername = settings.ProxyUsername;
             _view.ProxyUse = settings.UseProxy;
+            _view.ProxyUseAuth = settings.ProxyUseAuth;
             _view.MaxDownloadThreads = settings.MaxDownloadThreads;
             _view.StatsUsageAnonymous = settings.AnonymousUsage;
             _view.UseBeta = settings.UseBeta;

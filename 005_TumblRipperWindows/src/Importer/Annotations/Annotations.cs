@@ -63,4 +63,10 @@ namespace TumblRipper.Windows.Importer.Annotations {
 
   [AttributeUsage(AttributeTargets.Method)]
   public sealed class SourceTemplateAttribute : Attribute { }
+
+  /// <summary>
+  /// Marks an element whose value is never null.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.All)]
+  public sealed class NotNullAttribute : Attribute { }
 }
