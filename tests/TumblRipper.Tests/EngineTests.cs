@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using TumblRipper.Common;
 using TumblRipper.Common.lib;
 using TumblRipper.PluginInterface;
@@ -123,6 +124,18 @@ namespace TumblRipper.Tests
             Assert.ThrowsAny<Exception>(() => new Importer.V2.Importer().Import());
             File.Delete(path);
             Assert.ThrowsAny<Exception>(() => new Importer.V2.Importer().Import());
+        }
+
+        [Fact]
+        public async Task UsageStatisticsArePostedOnlyWhenAllowed()
+        {
+            await AnonymousUsageStats.AddEntry("Tumblr Likes", "www.tumblr.com/likes");
+            Assert.Contains("action=add&plugin=Tumblr+Likes&url=www.tumblr.com%2Flikes", TestEnvironment.Tumblr.StatsEntries);
+
+            MySettings.Instance.AppSettings.AnonymousUsage = false;
+            await AnonymousUsageStats.ImportEntry("Tumblr Tags", "www.tumblr.com/tagged/cats");
+            MySettings.Instance.AppSettings.AnonymousUsage = true;
+            Assert.DoesNotContain(TestEnvironment.Tumblr.StatsEntries, e => e.Contains("Tumblr+Tags"));
         }
 
         [Fact]

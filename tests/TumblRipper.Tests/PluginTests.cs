@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using TumblRipper.Common;
 using TumblRipper.PluginInterface;
@@ -32,36 +33,40 @@ namespace TumblRipper.Tests
         }
 
         [Fact]
-        public void LikesRunDownloadsEveryLikedFileAndASecondRunQueuesNothingNew()
+        public async Task LikesRunDownloadsEveryLikedFileAndASecondRunQueuesNothingNew()
         {
             var likes = PluginLoader.GetPlugin("Tumblr Likes");
             var config = likes.GetConfiguration(Panel("Tumblr Likes", ("Login", "me@example.com"), ("Password", "secret")));
             var site = TestEnvironment.NewSite("Tumblr Likes", "www.tumblr.com/likes", config);
             var status = new RipperStatusObject();
 
-            Controller.Start(site, CancellationToken.None, null, status).Wait();
+            await Controller.Start(site, CancellationToken.None, null, status);
 
             Assert.Equal(new[] { "101 first photo.jpg", "102 a set.jpg", "102 a set_1.jpg", "103 moving.mp4" }, Files(site));
             Assert.Equal(StandIn.MediaBytes("tumblr_v1.mp4"), File.ReadAllBytes(Path.Combine(site.LocalDir, "103 moving.mp4")));
             Assert.Equal(("done", 4), (status.DisplayStatus, status.TotalPosts));
 
             File.Delete(Path.Combine(site.LocalDir, "101 first photo.jpg"));
-            Controller.Start(site, CancellationToken.None, null, status).Wait();
+            await Controller.Start(site, CancellationToken.None, null, status);
             Assert.Equal(3, Files(site).Length);
             Assert.Equal(4, status.TotalPosts);
+
+            var unknown = TestEnvironment.NewSite("Nothing", "www.tumblr.com/likes", config);
+            await Assert.ThrowsAnyAsync<Exception>(() => Controller.Start(unknown, CancellationToken.None, null, status));
+            Assert.Equal("Error : Unknown plugin Nothing", unknown.Status.DisplayStatus);
         }
 
         [Fact]
-        public void LikesValidateSettingsChecksTheSignIn()
+        public async Task LikesValidateSettingsChecksTheSignIn()
         {
             var likes = PluginLoader.GetPlugin("Tumblr Likes");
-            Assert.Null(likes.ValidateSettings(Panel("Tumblr Likes", ("Login", "me@example.com"), ("Password", "secret")), "").Result);
-            Assert.Equal("Error logging in. Check user/pass", likes.ValidateSettings(Panel("Tumblr Likes", ("Login", "me@example.com"), ("Password", "wrong")), "").Result);
-            Assert.Equal("Login is empty", likes.ValidateSettings(Panel("Tumblr Likes", ("Login", ""), ("Password", "secret")), "").Result);
+            Assert.Null(await likes.ValidateSettings(Panel("Tumblr Likes", ("Login", "me@example.com"), ("Password", "secret")), ""));
+            Assert.Equal("Error logging in. Check user/pass", await likes.ValidateSettings(Panel("Tumblr Likes", ("Login", "me@example.com"), ("Password", "wrong")), ""));
+            Assert.Equal("Login is empty", await likes.ValidateSettings(Panel("Tumblr Likes", ("Login", ""), ("Password", "secret")), ""));
         }
 
         [Fact]
-        public void TagsRunHonoursMediaTypesIgnoredExtensionsTagNamingAndLimit()
+        public async Task TagsRunHonoursMediaTypesIgnoredExtensionsTagNamingAndLimit()
         {
             var settings = new TumblrSettings
             {
@@ -72,7 +77,7 @@ namespace TumblRipper.Tests
             new XmlSerializer(typeof(TumblrSettings)).Serialize(xml, settings);
             var site = TestEnvironment.NewSite("Tumblr Tags", "www.tumblr.com/tagged/cats", xml.ToString());
 
-            Controller.Start(site, CancellationToken.None, null, null).Wait();
+            await Controller.Start(site, CancellationToken.None, null, null);
 
             Assert.Equal(new[] { "201 cat pic #cats #cute.jpg", "203 cat song #cats.mp3" }, Files(site));
             Assert.Equal(StandIn.MediaBytes("meow.mp3"), File.ReadAllBytes(Path.Combine(site.LocalDir, "203 cat song #cats.mp3")));
@@ -102,7 +107,7 @@ namespace TumblRipper.Tests
         }
 
         [Fact]
-        public void ControlPanelTurnedIntoConfigurationAndReadBackKeepsItsValues()
+        public async Task ControlPanelTurnedIntoConfigurationAndReadBackKeepsItsValues()
         {
             var tags = PluginLoader.GetPlugin("Tumblr Tags");
             var config = tags.GetConfiguration(Panel("Tumblr Tags", ("Search", "cats"), ("Photos", false), ("Videos", true), ("Tags", true), ("Username", "me")));
@@ -110,7 +115,7 @@ namespace TumblRipper.Tests
             Assert.Equal(("cats", false, true, false, true, "me"), (((PluginOptionText)panel["Search"]).Value, ((PluginOptionBoolean)panel["Photos"]).Value,
                 ((PluginOptionBoolean)panel["Videos"]).Value, ((PluginOptionBoolean)panel["Rename"]).Value, ((PluginOptionBoolean)panel["Tags"]).Value, ((PluginOptionText)panel["Username"]).Value));
             Assert.Equal("You won't download anything. Please check either Photos, Videos or Audio",
-                tags.ValidateSettings(Panel("Tumblr Tags", ("Photos", false)), "").Result);
+                await tags.ValidateSettings(Panel("Tumblr Tags", ("Photos", false)), ""));
 
             var likes = PluginLoader.GetPlugin("Tumblr Likes");
             var likesPanel = likes.GetControlPanel(likes.GetConfiguration(Panel("Tumblr Likes", ("Login", "me"), ("Password", "pw"))));
