@@ -99,8 +99,11 @@ namespace TumblRipper.Common
                         {
                             code = FileToDownloadStatusCodes.Error;
                         }
-                        RecordResult(file, code);
-                        UpdatePercentageComplete(100 * Interlocked.Increment(ref done) / total);
+                        lock (FailedPosts)
+                        {
+                            RecordResult(file, code);
+                            UpdatePercentageComplete(100 * ++done / total);
+                        }
                         slots.Release();
                     }));
                 }
@@ -109,18 +112,18 @@ namespace TumblRipper.Common
             UpdateStatusFailedPosts(FailedPosts.Count);
         }
 
+        /// <summary>
+        /// Called under the FailedPosts lock, so results and progress are recorded in order.
+        /// </summary>
         private void RecordResult(IFileToDownload file, FileToDownloadStatusCodes code)
         {
-            lock (FailedPosts)
-            {
-                var failed = FailedPosts.Find(f => f.Equals(file));
-                if (code == FileToDownloadStatusCodes.OK)
-                    FailedPosts.Remove(failed);
-                else if (failed != null)
-                    failed.ErrorCode = code;
-                else
-                    FailedPosts.Add(new FileToDownloadFailed(file, code));
-            }
+            var failed = FailedPosts.Find(f => f.Equals(file));
+            if (code == FileToDownloadStatusCodes.OK)
+                FailedPosts.Remove(failed);
+            else if (failed != null)
+                failed.ErrorCode = code;
+            else
+                FailedPosts.Add(new FileToDownloadFailed(file, code));
         }
 
         public void UpdateStatusText(string text)
