@@ -54,7 +54,7 @@ namespace TumblRipper.Plugins.Tumblr.Tags
                 HtmlDocument doc = new HtmlDocument();
                 doc.LoadHtml(html);
                 List<IFileToDownload> found = ParsePage(doc);
-                if (found.All(MyRipper.History.Contains))
+                if (found.Count > 0 && found.All(MyRipper.History.Contains))
                     break;
 
                 foreach (IFileToDownload f in found.TakeWhile(f => queued < Settings.LimitItems))

@@ -65,22 +65,29 @@ namespace TumblRipper.Tests
             Assert.Equal("Login is empty", await likes.ValidateSettings(Panel("Tumblr Likes", ("Login", ""), ("Password", "secret")), ""));
         }
 
-        [Fact]
-        public async Task TagsRunHonoursMediaTypesIgnoredExtensionsTagNamingAndLimit()
+        private static async Task<Website> RunTags(TumblrSettings settings)
         {
-            var settings = new TumblrSettings
-            {
-                Search = "cats", DoPhotos = true, DoVideos = false, DoAudio = true, DoRename = true, DoTags = true,
-                IgnoreExtensions = { "gif" }, LimitItems = 2
-            };
             var xml = new StringWriter();
             new XmlSerializer(typeof(TumblrSettings)).Serialize(xml, settings);
             var site = TestEnvironment.NewSite("Tumblr Tags", "www.tumblr.com/tagged/cats", xml.ToString());
-
             await Controller.Start(site, CancellationToken.None, null, null);
+            return site;
+        }
 
+        [Fact]
+        public async Task TagsRunHonoursMediaTypesIgnoredExtensionsTagNamingAndLimit()
+        {
+            var site = await RunTags(new TumblrSettings
+            {
+                Search = "cats", DoPhotos = true, DoVideos = false, DoAudio = true, DoRename = true, DoTags = true,
+                IgnoreExtensions = { "gif" }, LimitItems = 2
+            });
             Assert.Equal(new[] { "201 cat pic #cats #cute.jpg", "203 cat song #cats.mp3" }, Files(site));
             Assert.Equal(StandIn.MediaBytes("meow.mp3"), File.ReadAllBytes(Path.Combine(site.LocalDir, "203 cat song #cats.mp3")));
+
+            // The first page holds nothing wanted; the walk still goes on to the second.
+            site = await RunTags(new TumblrSettings { Search = "cats", DoPhotos = false, DoAudio = true });
+            Assert.Equal(new[] { "meow.mp3" }, Files(site));
         }
 
         [Fact]
