@@ -159,12 +159,13 @@ namespace TumblrStandIn
                     ? (200, "application/octet-stream", MediaBytes(name), null)
                     : NotFound();
             }
-            if (host != "www.tumblr.com" && host != "tumblr.com" && host.EndsWith(".tumblr.com"))
+            var main = host == "www.tumblr.com" || host == "tumblr.com";
+            if (!main && host.EndsWith(".tumblr.com"))
             {
                 var blog = host.Substring(0, host.Length - ".tumblr.com".Length);
                 return path == "/" ? Html($"<html><head><title>{blog}</title></head><body><h1>{blog}</h1></body></html>") : NotFound();
             }
-            if (host != "www.tumblr.com" && host != "tumblr.com")
+            if (!main)
                 return NotFound();
 
             bool signedIn = request.Cookies.Contains("logged_in=1");
