@@ -437,6 +437,7 @@ namespace TumblRipper.Windows
                         // The free edition stops the import as soon as three websites are listed.
                         if (!MySettings.Instance.IsLicensed() && MainWindowMv.Instance.Websites.Count >= 3)
                         {
+                            MySettings.Instance.SaveWebsites();
                             MessageBox.Show("You need to donate to manage more than 3 websites");
                             return;
                         }

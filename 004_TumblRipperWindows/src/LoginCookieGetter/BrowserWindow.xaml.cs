@@ -21,6 +21,11 @@ namespace TumblRipper.Windows.LoginCookieGetter
         [DllImport("wininet.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool InternetGetCookieEx(string url, string cookieName, StringBuilder cookieData, ref int size, int flags, IntPtr reserved);
 
+        /// <summary>
+        /// The address given to NavigateTo, kept because the browser is gone once the window has closed.
+        /// </summary>
+        private Uri _address;
+
         public BrowserWindow()
         {
             InitializeComponent();
@@ -39,15 +44,16 @@ namespace TumblRipper.Windows.LoginCookieGetter
 
         public void NavigateTo(string url)
         {
-            Browser.Navigate(url);
+            _address = new Uri(url);
+            Browser.Navigate(_address);
         }
 
         /// <summary>
-        /// The cookies of the page shown last, HttpOnly ones included.
+        /// The cookies of the address navigated to (its host's), HttpOnly ones included.
         /// </summary>
         public Task<List<Cookie>> getCookies()
         {
-            var uri = Browser.Source;
+            var uri = _address;
             var cookies = new List<Cookie>();
             var size = 0;
             if (uri == null || !InternetGetCookieEx(uri.AbsoluteUri, null, null, ref size, INTERNET_COOKIE_HTTPONLY, IntPtr.Zero))

@@ -190,8 +190,8 @@ namespace TumblRipper.Windows.Views
             // OriginalWebsite's settings path.
             OriginalWebsite = w;
             Title = w.Title;
-            Path = w.LocalDir;
             Url = w.Url;
+            Path = w.LocalDir;
             Plugin = w.PluginInName;
             Enabled = w.Enabled;
         }
