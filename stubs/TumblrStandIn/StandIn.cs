@@ -1,6 +1,7 @@
 // STAND-IN: takes the place of www.tumblr.com, the blogs (NAME.tumblr.com), the media hosts
-// (*.media.tumblr.com), the licence server (always refuses) and the usage-statistics server (records
-// each entry), none of which can be reached here. It is an HTTP proxy on 127.0.0.1: the program
+// (*.media.tumblr.com), the licence server (always refuses), the usage-statistics server (records
+// each entry) and the update server (updates.example: each channel's RELEASES list and the packages
+// it names), none of which can be reached here. It is an HTTP proxy on 127.0.0.1: the program
 // reaches it through its own proxy setting. https arrives as CONNECT and is answered over TLS with
 // one certificate made for those hosts, kept in the current user's My store and trusted through the
 // current user's Root store. Every answer is computed from the data set and the request.
@@ -31,6 +32,11 @@ namespace TumblrStandIn
         public List<string> Following { get; set; } = new List<string>();
         public List<Post> Posts { get; set; } = new List<Post>();
         public int PageSize { get; set; } = 2;
+
+        /// <summary>
+        /// The update server's RELEASES lines, each "SHA1 FILENAME SIZE".
+        /// </summary>
+        public List<string> Releases { get; set; } = new List<string>();
     }
 
     public class Post
@@ -49,7 +55,7 @@ namespace TumblrStandIn
 
     public sealed class StandIn : IDisposable
     {
-        private static readonly string[] Hosts = { "*.tumblr.com", "tumblr.com", "*.media.tumblr.com", "licence.vendor.example", "stats.vendor.example" };
+        private static readonly string[] Hosts = { "*.tumblr.com", "tumblr.com", "*.media.tumblr.com", "licence.vendor.example", "stats.vendor.example", "updates.example" };
 
         private readonly DataSet _data;
         private readonly TcpListener _listener;
@@ -151,6 +157,16 @@ namespace TumblrStandIn
             {
                 StatsEntries.Enqueue(request.Body);
                 return Text("OK");
+            }
+            if (host == "updates.example")
+            {
+                var channel = segments.Length == 4 && segments[0] == "tumblripper" && segments[1] == "3" && (segments[2] == "stable" || segments[2] == "beta");
+                var file = segments.Last();
+                if (channel && file == "RELEASES")
+                    return Text(String.Join("\n", _data.Releases));
+                return channel && _data.Releases.Any(r => r.Split(' ', StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1) == file)
+                    ? (200, "application/octet-stream", MediaBytes(file), null)
+                    : NotFound();
             }
             if (host.EndsWith("media.tumblr.com"))
             {
@@ -264,7 +280,8 @@ namespace TumblrStandIn
 
         /// <summary>
         /// The stand-in's certificate for all its hosts: made once, kept in the current user's My
-        /// store with its key, and trusted through the Root store.
+        /// store with its key, and trusted through the Root store. One made before a host was
+        /// added is not reused.
         /// </summary>
         private static X509Certificate2 Certificate()
         {
@@ -272,7 +289,8 @@ namespace TumblrStandIn
             using var my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             my.Open(OpenFlags.ReadWrite);
             var certificate = my.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, subject, false)
-                .FirstOrDefault(c => c.HasPrivateKey && c.NotAfter > DateTime.Now.AddDays(1));
+                .FirstOrDefault(c => c.HasPrivateKey && c.NotAfter > DateTime.Now.AddDays(1) &&
+                                     Hosts.All(h => c.Extensions.OfType<X509SubjectAlternativeNameExtension>().Any(e => e.EnumerateDnsNames().Contains(h))));
             if (certificate == null)
             {
                 using var rsa = RSA.Create(2048);

@@ -39,7 +39,8 @@ namespace TumblRipper.Tests
         [ModuleInitializer]
         internal static void Init()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+            // GetFolderPath(ApplicationData) answers "" for a folder that doesn't exist.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
             Tumblr = new StandIn(Data);
             MySettings.Instance.AppSettings.UseProxy = true;
             MySettings.Instance.AppSettings.ProxyUrl = Tumblr.ProxyUrl;
