@@ -2,6 +2,7 @@ namespace TumblRipper.Plugins.Tumblr.Importer
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Net;
     using Common;
     using HtmlAgilityPack;
@@ -24,11 +25,11 @@ namespace TumblRipper.Plugins.Tumblr.Importer
                 var followingFollowings = this.ParseFollowingPage(microsoft);
                 return followingFollowings;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // Any failure, including a page with no avatar links, is reported as a credential
-                // problem; the original exception is dropped.
-                throw new Exception("Error loading Followers. Check user/pass");
+                // Any failure, including a page without the left column, is reported as a
+                // credential problem; the original exception is kept as the inner one.
+                throw new Exception("Error loading Followers. Check user/pass", e);
             }
         }
 
@@ -46,10 +47,9 @@ namespace TumblRipper.Plugins.Tumblr.Importer
             var doc = new HtmlDocument();
             doc.LoadHtml(html);
             var articles = doc.DocumentNode.SelectSingleNode("//div[@id='left_column']");
-            // The XPath starts with "//", so it searches the whole document, not just the left
-            // column; SelectNodes returns null when nothing matches, which the foreach turns into
-            // an exception.
-            foreach (var element in articles.SelectNodes("//a[@class='avatar']"))
+            // Only the left column's avatar links are taken; a column without any gives an empty
+            // list. A page without the column (the sign-in page) throws.
+            foreach (var element in articles.SelectNodes(".//a[@class='avatar']") ?? Enumerable.Empty<HtmlNode>())
             {
                 var website = element.Attributes["href"].Value;
                 website     = website.Replace("https://", "");

@@ -103,6 +103,7 @@ namespace TumblRipper.Plugins.Tumblr.Likes
 				//Login
 				List<Cookie> SessionCookies = TumblrLogin.Login(this.Downloader, login, pass, this.UserInterfaceTrigger);
 				string html = this.Downloader.GetWebPage("http://www.tumblr.com/likes", ref SessionCookies);
+				if (html == null) return "Cannot Load liked page /likes";
 
 				if (!html.Contains("data-page-root=\"/likes\""))
 					return "Error logging in. Check user/pass";

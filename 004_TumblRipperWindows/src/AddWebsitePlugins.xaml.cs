@@ -85,27 +85,28 @@ namespace TumblRipper.Windows
         private async void btnSaveClick(object sender, RoutedEventArgs e)
         {
             var sc = false;
-            // The wait dialog stays open if Save throws, because the handler rethrows before
-            // closing it.
+            // If Save throws, the failure is shown, the wait dialog is closed and the window stays
+            // open.
             DialogHostWait.IsOpen = true;
             try
             {
                 sc = await Save();
             }
-            catch (AggregateException ae)
+            catch (Exception ex)
             {
-                // Only the first inner exception is reported, since each branch rethrows.
-                foreach (var x in ae.Flatten().InnerExceptions)
+                // Await hands on Save's own exception. Of an AggregateException only the first
+                // inner exception is reported, since each branch stops the loop.
+                foreach (var x in ex is AggregateException ae ? ae.Flatten().InnerExceptions.ToArray() : new[] { ex })
                     if (x is CannotStartBrowserException)
                     {
                         MessageBox.Show(
                             "Cannot Start Internal Browser. Make sure you have VC++ Redist 2013. Check FAQ for link");
-                        throw x;
+                        break;
                     }
                     else
                     {
                         MessageBox.Show("Unknown Error : " + x.Message);
-                        throw x;
+                        break;
                     }
             }
             DialogHostWait.IsOpen = false;
@@ -187,7 +188,7 @@ namespace TumblRipper.Windows
 
         private void btnBrowseClick(object sender, RoutedEventArgs e)
         {
-            var dialog = new CommonOpenFileDialog
+            using var dialog = new CommonOpenFileDialog
             {
                 IsFolderPicker = true
             };

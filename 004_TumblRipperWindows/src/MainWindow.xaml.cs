@@ -45,9 +45,13 @@ namespace TumblRipper.Windows
             // in a message box and do not propagate.
             await checkForUpdate();
 
-            // Only one running instance may hold this lock; any other instance requests shutdown.
+            // Only one running instance may hold this lock; any other instance requests shutdown
+            // and goes no further.
             if (!lck.TryAcquireExclusiveLock())
+            {
                 Application.Current.Shutdown();
+                return;
+            }
             int maxWebsites = 9999;
 
             Controller.Init();
@@ -302,7 +306,14 @@ namespace TumblRipper.Windows
             if (_view.SelectedWebsite == null)
                 return;
 
-            Process.Start(_view.SelectedWebsite.LocalDir);
+            try
+            {
+                Process.Start(_view.SelectedWebsite.LocalDir);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error opening folder : " + ex.Message);
+            }
         }
 
         private void MenuEditClick(object sender, RoutedEventArgs e)

@@ -49,7 +49,7 @@ namespace TumblRipper.Windows
 
         private void btnBrowseClick(object sender, RoutedEventArgs e)
         {
-            CommonOpenFileDialog cfd = new CommonOpenFileDialog();
+            using CommonOpenFileDialog cfd = new CommonOpenFileDialog();
             cfd.IsFolderPicker = true;
             var res = cfd.ShowDialog();
             // Any result other than Ok leaves the directory unchanged.

@@ -23,20 +23,31 @@ namespace TumblRipper.Windows
             checkForUpdate();
         }
 
+        /// <summary>
+        /// This is an async void method, so exceptions must be caught inside it; a failed check
+        /// is shown and leaves Update disabled.
+        /// </summary>
         public async void checkForUpdate()
         {
-            using (var mgr = new UpdateManager(App.UpdateURI))
+            try
             {
-                var ui = await mgr.CheckForUpdate();
+                using (var mgr = new UpdateManager(App.UpdateURI))
+                {
+                    var ui = await mgr.CheckForUpdate();
 
-                // Either release entry can be null when no install or no newer release is known;
-                // the version fields are then left as they were.
-                if (ui.CurrentlyInstalledVersion != null) _view.CurrentVersion = ui.CurrentlyInstalledVersion.Version.ToString();
-                if (ui.FutureReleaseEntry != null) _view.LatestVersion = ui.FutureReleaseEntry.Version.ToString();
+                    // Either release entry can be null when no install or no newer release is known;
+                    // the version fields are then left as they were.
+                    if (ui.CurrentlyInstalledVersion != null) _view.CurrentVersion = ui.CurrentlyInstalledVersion.Version.ToString();
+                    if (ui.FutureReleaseEntry != null) _view.LatestVersion = ui.FutureReleaseEntry.Version.ToString();
 
-                ui.FetchReleaseNotes();
+                    ui.FetchReleaseNotes();
 
-                _view.UpdateEnabled = true;
+                    _view.UpdateEnabled = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("Error contacting update server : \n\n" + ex.Message);
             }
         }
 
@@ -46,12 +57,23 @@ namespace TumblRipper.Windows
             _view.ShowButtons = System.Windows.Visibility.Collapsed;
             _view.ShowProgressBar = System.Windows.Visibility.Visible;
 
-            using (var mgr = new UpdateManager(App.UpdateURI))
+            try
             {
-                _view.UpdateEnabled = false;
-                await mgr.UpdateApp();
-                System.Windows.MessageBox.Show("Update done. Please restart");
-                Close();
+                using (var mgr = new UpdateManager(App.UpdateURI))
+                {
+                    _view.UpdateEnabled = false;
+                    await mgr.UpdateApp();
+                    System.Windows.MessageBox.Show("Update done. Please restart");
+                    Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                // A failed update brings the buttons back, so it can be tried again or closed.
+                System.Windows.MessageBox.Show("Error updating : \n\n" + ex.Message);
+                _view.ShowProgressBar = System.Windows.Visibility.Collapsed;
+                _view.ShowButtons = System.Windows.Visibility.Visible;
+                _view.UpdateEnabled = true;
             }
         }
 

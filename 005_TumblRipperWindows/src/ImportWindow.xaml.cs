@@ -113,9 +113,9 @@ namespace TumblRipper.Windows
                 {
 
                     MessageBox.Show("Error loading V2 config file");
-                    // The message box is shown first, because the exception is thrown out of an
-                    // async void handler after it.
-                    throw ex1;
+                    // The run ends here: thrown out of this async void handler, the exception
+                    // would end the program.
+                    return;
                 }
                 
 
@@ -145,7 +145,7 @@ namespace TumblRipper.Windows
             else if(selectedImporter == "folder")
             {
 
-                CommonOpenFileDialog dlg = new CommonOpenFileDialog();
+                using CommonOpenFileDialog dlg = new CommonOpenFileDialog();
                 dlg.IsFolderPicker = true;
 
                 var defolder = MySettings.Instance.AppSettings.LocalDir;
@@ -269,8 +269,7 @@ namespace TumblRipper.Windows
 
                     w.Status = "Testing plugins";
                     w.Plugin = await GuessPlugin(w.URL);
-                    if(w.Plugin != null)
-                        w.Import = true;
+                    w.Import = w.Plugin != null;
                     w.Status = String.Empty;
                 }
                 catch (Exception)

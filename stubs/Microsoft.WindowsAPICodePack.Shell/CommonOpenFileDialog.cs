@@ -14,7 +14,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
     /// <summary>
     /// The program uses it only as a folder picker.
     /// </summary>
-    public class CommonOpenFileDialog
+    public class CommonOpenFileDialog : System.IDisposable
     {
         public bool IsFolderPicker { get; set; }
         public string DefaultDirectory { get; set; }
@@ -30,6 +30,13 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
                 FileName = dialog.SelectedPath;
                 return CommonFileDialogResult.Ok;
             }
+        }
+
+        /// <summary>
+        /// The picker's own dialog is already released when ShowDialog returns.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }
