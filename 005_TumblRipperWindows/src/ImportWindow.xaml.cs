@@ -109,7 +109,7 @@ namespace TumblRipper.Windows
                         View.WebsitesToImport.Add(w);
                     }
                 }
-                catch (Exception ex1)
+                catch (Exception)
                 {
 
                     MessageBox.Show("Error loading V2 config file");
