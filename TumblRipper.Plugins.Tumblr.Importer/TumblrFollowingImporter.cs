@@ -21,9 +21,8 @@ namespace TumblRipper.Plugins.Tumblr.Importer
             MyCookies    = TumblrLogin.Login(MyDownloader, username, password, UserInterfaceTrigger);
             try
             {
-                var microsoft       = this.fetchHTMLPage("http://www.tumblr.com/following");
-                var followingFollowings = this.ParseFollowingPage(microsoft);
-                return followingFollowings;
+                var html = this.fetchHTMLPage("http://www.tumblr.com/following");
+                return this.ParseFollowingPage(html);
             }
             catch (Exception e)
             {
@@ -37,27 +36,26 @@ namespace TumblRipper.Plugins.Tumblr.Importer
         {
             // Passed by ref so cookies set by this request replace the session cookies kept from
             // login.
-            var microsoft = MyDownloader.GetWebPage(url, ref this.MyCookies);
-            return microsoft;
+            return MyDownloader.GetWebPage(url, ref this.MyCookies);
         }
 
         private IList<string> ParseFollowingPage(string html)
         {
-            var d = new List<string>();
+            var websites = new List<string>();
             var doc = new HtmlDocument();
             doc.LoadHtml(html);
-            var articles = doc.DocumentNode.SelectSingleNode("//div[@id='left_column']");
+            var leftColumn = doc.DocumentNode.SelectSingleNode("//div[@id='left_column']");
             // Only the left column's avatar links are taken; a column without any gives an empty
             // list. A page without the column (the sign-in page) throws.
-            foreach (var element in articles.SelectNodes(".//a[@class='avatar']") ?? Enumerable.Empty<HtmlNode>())
+            foreach (var element in leftColumn.SelectNodes(".//a[@class='avatar']") ?? Enumerable.Empty<HtmlNode>())
             {
                 var website = element.Attributes["href"].Value;
                 website     = website.Replace("https://", "");
                 website     = website.Replace("http://", "");
-                d.Add(website);
+                websites.Add(website);
             }
 
-            return d;
+            return websites;
         }
     }
 }
