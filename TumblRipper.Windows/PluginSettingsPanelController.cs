@@ -48,9 +48,9 @@ namespace TumblRipper.Windows
             UserControl uc = new UserControl();
             StackPanel panel = new StackPanel();
             // One control per option, in dictionary order.
-            foreach (var VARIABLE in _pluginSettings)
+            foreach (var option in _pluginSettings)
             {
-                panel.Children.Add(getControl(VARIABLE.Key, VARIABLE.Value));
+                panel.Children.Add(getControl(option.Key, option.Value));
             }
             uc.Content = panel;
             return uc;
@@ -71,19 +71,19 @@ namespace TumblRipper.Windows
 
         public Dictionary<string, PluginOption> readSettingsFromPanel(UserControl uc)
         {
-            foreach (var VARIABLE in _pluginSettings)
+            foreach (var option in _pluginSettings)
             {
                 // The indexer throws KeyNotFoundException if an option got no control.
-                var uiControl = _pluginConfigPanel[VARIABLE.Key];
+                var uiControl = _pluginConfigPanel[option.Key];
                 if (uiControl is CheckBox)
                 {
-                    (VARIABLE.Value as PluginOptionBoolean).Value = (uiControl as CheckBox).IsChecked.Value;
+                    (option.Value as PluginOptionBoolean).Value = (uiControl as CheckBox).IsChecked.Value;
                 }
                 // Values are written into the existing option objects, so earlier results change
                 // too.
                 if (uiControl is TextBox)
                 {
-                    (VARIABLE.Value as PluginOptionText).Value = (uiControl as TextBox).Text;
+                    (option.Value as PluginOptionText).Value = (uiControl as TextBox).Text;
                 }
             }
             return _pluginSettings;

@@ -48,7 +48,7 @@ namespace TumblRipper.Windows
 
         private void BtnOpenInBrowserclick(object sender, RoutedEventArgs e)
         {
-            var i = View.SelectedDownloadFaileds.Count();
+            var i = View.SelectedFailedDownloads.Count();
             // Asks only when more than one item is selected, since each opens a separate browser
             // window.
             if (i > 1)
@@ -56,21 +56,21 @@ namespace TumblRipper.Windows
                         MessageBoxImage.Warning) == MessageBoxResult.Cancel)
                     return;
 
-            foreach (var d in View.SelectedDownloadFaileds) System.Diagnostics.Process.Start(d.Url);
+            foreach (var d in View.SelectedFailedDownloads) System.Diagnostics.Process.Start(d.Url);
         }
 
         private async void btnRetryClick(object sender, RoutedEventArgs e)
         {
             // Cleared by closing the window, which ends the retry loop after the current download.
             Running = true;
-            var i = View.SelectedDownloadFaileds.Count();
+            var i = View.SelectedFailedDownloads.Count();
 
             // The found-posts queue is set aside while retrying and put back afterwards, so the
             // Downloader only works on the selected entries.
             var back = new Queue<IFileToDownload>(MyRipper.PostsFound);
             MyRipper.PostsFound.Clear();
             // Copied to a list because updateList changes the grid and with it the live selection.
-            var selected = View.SelectedDownloadFaileds.ToList();
+            var selected = View.SelectedFailedDownloads.ToList();
 
             foreach (var f in selected)
             {
@@ -91,7 +91,7 @@ namespace TumblRipper.Windows
         {
             try
             {
-                var i = View.SelectedDownloadFaileds.Count();
+                var i = View.SelectedFailedDownloads.Count();
                 if (i == 0)
                     return;
 
@@ -99,12 +99,12 @@ namespace TumblRipper.Windows
                         MessageBoxImage.Warning) == MessageBoxResult.Cancel)
                     return;
 
-                var selected = View.SelectedDownloadFaileds.ToList();
+                var selected = View.SelectedFailedDownloads.ToList();
                 foreach (var f in selected) MyRipper.FailedPosts.Remove(f);
 
                 updateList();
             }
-            catch (Exception bla)
+            catch (Exception)
             {
                 MessageBox.Show("Error deleting");
             }
@@ -115,7 +115,7 @@ namespace TumblRipper.Windows
             var gd = sender as DataGrid;
             // Holds a lazy cast over the grid's live SelectedItems, so it always reflects the
             // current selection.
-            View.SelectedDownloadFaileds = gd.SelectedItems.Cast<IFileToDownloadFailed>();
+            View.SelectedFailedDownloads = gd.SelectedItems.Cast<IFileToDownloadFailed>();
         }
         private void btnClose(object sender, RoutedEventArgs e)
         {

@@ -12,6 +12,6 @@ namespace TumblRipper.Windows.Views
         /// <summary>
         /// The rows selected in the grid; none until the selection first changes.
         /// </summary>
-        public IEnumerable<IFileToDownloadFailed> SelectedDownloadFaileds { get; set; } = Enumerable.Empty<IFileToDownloadFailed>();
+        public IEnumerable<IFileToDownloadFailed> SelectedFailedDownloads { get; set; } = Enumerable.Empty<IFileToDownloadFailed>();
     }
 }
