@@ -79,18 +79,17 @@ namespace TumblRipper.Windows
 
         private void cbPlugins_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var c = e.AddedItems.Count;
         }
 
         private async void btnSaveClick(object sender, RoutedEventArgs e)
         {
-            var sc = false;
+            var saved = false;
             // If Save throws, the failure is shown, the wait dialog is closed and the window stays
             // open.
             DialogHostWait.IsOpen = true;
             try
             {
-                sc = await Save();
+                saved = await Save();
             }
             catch (Exception ex)
             {
@@ -110,7 +109,7 @@ namespace TumblRipper.Windows
                     }
             }
             DialogHostWait.IsOpen = false;
-            if (sc)
+            if (saved)
                 this.Close();
         }
 

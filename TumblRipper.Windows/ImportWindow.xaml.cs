@@ -24,11 +24,11 @@ namespace TumblRipper.Windows
     {
         public IUserInterfaceTrigger UserInterfaceTrigger { get; set; }
         public List<Website> Websites;
-        public Windows.Importer.Classes.ImportWindowVM View { get; set; }
+        public ImportWindowVM View { get; set; }
         public ImportWindow()
         {
             InitializeComponent();
-            View = this.DataContext as Windows.Importer.Classes.ImportWindowVM;
+            View = this.DataContext as ImportWindowVM;
             View.Plugins = PluginLoader.GetListPlugins();
         }
 
@@ -48,10 +48,10 @@ namespace TumblRipper.Windows
 
 
             //remove duplicates
-            var ui = list.Distinct();
+            var urls = list.Distinct();
 
             //normalize and create website
-            foreach (var inputUrl in ui)
+            foreach (var inputUrl in urls)
             {
                 var url = inputUrl.Trim();
                 url = Regex.Replace(url, "^(http|https)://", "", RegexOptions.IgnoreCase); //strip headers;
@@ -136,9 +136,9 @@ namespace TumblRipper.Windows
                         this.UrlToWebsiteToImport(urlList).ForEach(a => View.WebsitesToImport.Add(a));
                     }
                 }
-                catch (Exception es)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(es.Message);
+                    MessageBox.Show(ex.Message);
 
                 }
             }

@@ -70,7 +70,7 @@ namespace TumblRipper.Windows
                 _view.RegisterButtonVisible = Visibility.Hidden;
             }
 
-            var ct = 0;
+            var loaded = 0;
             foreach (var websitePath in MySettings.Instance.WebsiteFilePaths)
             {
                 var obj = MySettings.Instance.LoadWebsite(websitePath);
@@ -82,7 +82,7 @@ namespace TumblRipper.Windows
                 // method returns, so the remaining entries are neither listed nor initialised.
                 // With five loadable entries in the free edition, three are shown and the fourth
                 // triggers the message.
-                if (++ct > maxWebsites)
+                if (++loaded > maxWebsites)
                 {
                     MessageBox.Show("You need to donate to manage more than 3 websites");
                     return;
@@ -365,11 +365,11 @@ namespace TumblRipper.Windows
             if (_view.SelectedWebsite == null)
                 return;
 
-            var x = MessageBox.Show(
+            var answer = MessageBox.Show(
                 "This will completely re-index the blog and download missing media (skipping existing files)",
                 "Consolidate Missing Media ?", MessageBoxButton.YesNo);
 
-            if (x != MessageBoxResult.Yes)
+            if (answer != MessageBoxResult.Yes)
                 return;
 
             var l = new List<Website>();
@@ -423,8 +423,7 @@ namespace TumblRipper.Windows
         {
             var w = new ImportWindow();
             w.UserInterfaceTrigger = new UserInterfaceTrigger();
-            var z = w.ShowDialog();
-            if (z == true)
+            if (w.ShowDialog() == true)
             {
                 var l = w.Websites;
 
@@ -477,9 +476,9 @@ namespace TumblRipper.Windows
                 // state.
                 _view.SelectedWebsite.InitStatusObject();
             }
-            catch (Exception a)
+            catch (Exception ex)
             {
-                MessageBox.Show(a.Message, "Error Opening Window");
+                MessageBox.Show(ex.Message, "Error Opening Window");
             }
         }
 

@@ -145,11 +145,9 @@ namespace TumblRipper.Windows
             {
                 bool updateFound = false;
 
-                string _updateUrl = App.UpdateURI;
-
                 // The manager is disposed at the end of the using block. Only the flag is used
                 // after it.
-                using (var mgr = new UpdateManager(_updateUrl))
+                using (var mgr = new UpdateManager(App.UpdateURI))
                 {
                     // Squirrel hooks: shortcuts are created on install and update, and removed on
                     // uninstall.

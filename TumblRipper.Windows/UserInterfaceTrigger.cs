@@ -22,7 +22,7 @@ namespace TumblRipper.Windows
         {
             // Plugins may call from any thread; the window must be created on the dispatcher
             // thread, and the inner task is awaited to get the cookies.
-            var c = await Application.Current.Dispatcher.Invoke(async () =>
+            return await Application.Current.Dispatcher.Invoke(async () =>
             {
                 // BrowserWindow.Init runs only until the first browser exists, because the field
                 // is static and shared by every instance.
@@ -44,7 +44,6 @@ namespace TumblRipper.Windows
                 _browser.ShowDialog();
                 return await _browser.getCookies();
             });
-            return c;
         }
 
         ~UserInterfaceTrigger()
