@@ -349,9 +349,9 @@ namespace TumblRipper.Plugins.Tumblr.Likes
 
 					// postName is the path after "/post/" with slashes turned into spaces, so
 					// "/post/123/some-slug" gives "123 some-slug".
-					string to = href.Substring(href.IndexOf("/post/", StringComparison.InvariantCultureIgnoreCase) + 6).Replace("/", " ");
+					string path = href.Substring(href.IndexOf("/post/", StringComparison.InvariantCultureIgnoreCase) + 6).Replace("/", " ");
 
-					postName = WebUtility.HtmlDecode(to); ;
+					postName = WebUtility.HtmlDecode(path);
 				}
 			
 			
