@@ -70,7 +70,7 @@ namespace TumblRipper.Windows
                 _view.RegisterButtonVisible = Visibility.Hidden;
             }
 
-            var loaded = 0;
+            var ct = 0;
             foreach (var websitePath in MySettings.Instance.WebsiteFilePaths)
             {
                 var obj = MySettings.Instance.LoadWebsite(websitePath);
@@ -82,7 +82,7 @@ namespace TumblRipper.Windows
                 // method returns, so the remaining entries are neither listed nor initialised.
                 // With five loadable entries in the free edition, three are shown and the fourth
                 // triggers the message.
-                if (++loaded > maxWebsites)
+                if (++ct > maxWebsites)
                 {
                     MessageBox.Show("You need to donate to manage more than 3 websites");
                     return;
