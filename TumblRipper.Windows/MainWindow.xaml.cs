@@ -114,10 +114,7 @@ namespace TumblRipper.Windows
             {
                 var updateFound = false;
 
-                var url = App.UpdateURI;
-
-
-                using (var mgr = new Squirrel.UpdateManager(url))
+                using (var mgr = new Squirrel.UpdateManager(App.UpdateURI))
 
                 {
                     // Squirrel hooks for install, update, obsolete and uninstall, in that order.
